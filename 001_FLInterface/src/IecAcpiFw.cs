@@ -333,7 +333,7 @@ namespace FLInterface
         /// </summary>
         private static int[] EventHandle = new int[SUPPORT_MAX_BUTTON];
         [DllImport("kernel32", EntryPoint = "CreateEventA", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int CreateEvent(int lpEventAttributes, int bManualReset, int bInitialState, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpName);
+        private extern static int CreateEvent(int lpEventAttributes, int bManualReset, int bInitialState, string lpName);
 
         [DllImport("kernel32", EntryPoint = "ResetEvent", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
         private extern static int ResetEvent(int hEvent);
@@ -483,7 +483,7 @@ namespace FLInterface
                 // The events are manual-reset (-1), unnamed and start unsignaled. They stay
                 // signaled until ResetEvent, so every wake must reset the handle it consumed, or
                 // WaitForMultipleObjects returns at once again.
-                EventHandle[i] = CreateEvent(0, -1, 0, ref eventName);
+                EventHandle[i] = CreateEvent(0, -1, 0, eventName);
                 i++;
             }
             while (i <= SUPPORT_MAX_BUTTON - 1);
