@@ -3,11 +3,12 @@
  * ResetEvent, WaitForSingleObject, WaitForMultipleObjects, CloseHandle), for Mono on machines
  * without Windows. Built with gcc into libkernel32.so; Mono finds it through LD_LIBRARY_PATH.
  *
- * Events are kept in a table that grows as handles are made; a handle is its place in the table
- * plus one, and a closed handle is never given out again. Event names are not supported (FLInterface
- * passes none). A wait looks at its events every millisecond and sleeps with nanosleep in between,
- * so a signal sent to the thread ends the wait with WAIT_FAILED: Mono can then stop the thread,
- * which it cannot do while the thread is blocked in a condition variable.
+ * Events are manual-reset, as FLInterface makes them: they stay signaled until ResetEvent. They are
+ * kept in a table that grows as handles are made; a handle is its place in the table plus one, and
+ * a closed handle is never given out again. Event names are not supported (FLInterface passes none).
+ * A wait looks at its events every millisecond and sleeps with nanosleep in between, so a signal
+ * sent to the thread ends the wait with WAIT_FAILED: Mono can then stop the thread, which it cannot
+ * do while the thread is blocked in a condition variable.
  */
 #include <pthread.h>
 #include <stdlib.h>
@@ -20,7 +21,6 @@
 
 struct event {
     int open;
-    int manual_reset;
     int signaled;
 };
 
@@ -41,6 +41,7 @@ int CreateEventA(int attributes, int manual_reset, int initial_state, const char
 {
     int handle = 0;
     (void)attributes;
+    (void)manual_reset;
     (void)name;
     pthread_mutex_lock(&table_lock);
     if (event_count == event_capacity) {
@@ -53,7 +54,6 @@ int CreateEventA(int attributes, int manual_reset, int initial_state, const char
     }
     if (event_count < event_capacity) {
         events[event_count].open = 1;
-        events[event_count].manual_reset = manual_reset != 0;
         events[event_count].signaled = initial_state != 0;
         handle = ++event_count;
     }
@@ -115,11 +115,6 @@ int WaitForMultipleObjects(int count, const int *handles, int wait_all, int mill
             }
             if (e->signaled)
                 result = i;
-        }
-        if (result >= 0 && result < count) {
-            struct event *e = find(copy[result]);
-            if (!e->manual_reset)
-                e->signaled = 0;
         }
         pthread_mutex_unlock(&table_lock);
         if (result != WAIT_TIMEOUT || (milliseconds != INFINITE && waited >= milliseconds))
