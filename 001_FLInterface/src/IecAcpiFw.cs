@@ -315,11 +315,11 @@ namespace FLInterface
     {
         private const int SUPPORT_MAX_BUTTON = 10;
         [DllImport("kernel32", EntryPoint = "WaitForMultipleObjects", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int WaitForMultipleObjects(int nCount, ref int lpHandles, int bWaitAll, int dwMilliseconds);
+        private extern static int WaitForMultipleObjects(int nCount, ref IntPtr lpHandles, int bWaitAll, int dwMilliseconds);
         private const int WAIT_FAILED = -1;
 
         [DllImport("kernel32", EntryPoint = "WaitForSingleObject", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int WaitForSingleObject(int hHandle, int dwMilliseconds);
+        private extern static int WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
 
         private const long WAIT_OBJECT_0 = 0L;
         private const long WAIT_ABANDONED = 128L;
@@ -329,20 +329,20 @@ namespace FLInterface
 
         /// <summary>
         /// Index i holds the event for button i + 1, and index 0 doubles as the session wake-up
-        /// signal.
+        /// signal. The handles are pointer-sized, as WaitForMultipleObjects reads them.
         /// </summary>
-        private static int[] EventHandle = new int[SUPPORT_MAX_BUTTON];
+        private static IntPtr[] EventHandle = new IntPtr[SUPPORT_MAX_BUTTON];
         [DllImport("kernel32", EntryPoint = "CreateEventA", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int CreateEvent(int lpEventAttributes, int bManualReset, int bInitialState, string lpName);
+        private extern static IntPtr CreateEvent(IntPtr lpEventAttributes, int bManualReset, int bInitialState, string lpName);
 
         [DllImport("kernel32", EntryPoint = "ResetEvent", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int ResetEvent(int hEvent);
+        private extern static int ResetEvent(IntPtr hEvent);
 
         [DllImport("kernel32", EntryPoint = "SetEvent", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int SetEvent(int hEvent);
+        private extern static int SetEvent(IntPtr hEvent);
 
         [DllImport("kernel32", EntryPoint = "CloseHandle", ExactSpelling = true, CharSet = CharSet.Ansi, SetLastError = true)]
-        private extern static int CloseHandle(int hObject);
+        private extern static int CloseHandle(IntPtr hObject);
 
         public static ManagementEventWatcher w1;
         public static ManagementEventWatcher w2;
@@ -483,7 +483,7 @@ namespace FLInterface
                 // The events are manual-reset (-1), unnamed and start unsignaled. They stay
                 // signaled until ResetEvent, so every wake must reset the handle it consumed, or
                 // WaitForMultipleObjects returns at once again.
-                EventHandle[i] = CreateEvent(0, -1, 0, eventName);
+                EventHandle[i] = CreateEvent(IntPtr.Zero, -1, 0, eventName);
                 i++;
             }
             while (i <= SUPPORT_MAX_BUTTON - 1);

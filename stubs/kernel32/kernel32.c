@@ -4,13 +4,14 @@
  * without Windows. Built with gcc into libkernel32.so; Mono finds it through LD_LIBRARY_PATH.
  *
  * Events are manual-reset, as FLInterface makes them: they stay signaled until ResetEvent. They are
- * kept in a table that grows as handles are made; a handle is its place in the table plus one, and
- * a closed handle is never given out again. Event names are not supported (FLInterface passes none).
+ * kept in a table that grows as handles are made; a handle is pointer-sized, as Win32's HANDLE, and
+ * is its place in the table plus one; a closed handle is never given out again. Event names are not supported (FLInterface passes none).
  * A wait looks at its events every millisecond and sleeps with nanosleep in between, so a signal
  * sent to the thread ends the wait with WAIT_FAILED: Mono can then stop the thread, which it cannot
  * do while the thread is blocked in a condition variable.
  */
 #include <pthread.h>
+#include <stdint.h>
 #include <stdlib.h>
 #include <time.h>
 
@@ -18,6 +19,8 @@
 #define WAIT_TIMEOUT 258
 #define INFINITE (-1)
 #define MAXIMUM_WAIT_OBJECTS 64
+
+typedef intptr_t HANDLE;
 
 struct event {
     int open;
@@ -30,16 +33,16 @@ static int event_capacity;
 static pthread_mutex_t table_lock = PTHREAD_MUTEX_INITIALIZER;
 
 /* The open event behind a handle, or NULL; the caller holds table_lock. */
-static struct event *find(int handle)
+static struct event *find(HANDLE handle)
 {
     if (handle < 1 || handle > event_count || !events[handle - 1].open)
         return NULL;
     return &events[handle - 1];
 }
 
-int CreateEventA(int attributes, int manual_reset, int initial_state, const char *name)
+HANDLE CreateEventA(void *attributes, int manual_reset, int initial_state, const char *name)
 {
-    int handle = 0;
+    HANDLE handle = 0;
     (void)attributes;
     (void)manual_reset;
     (void)name;
@@ -61,7 +64,7 @@ int CreateEventA(int attributes, int manual_reset, int initial_state, const char
     return handle;
 }
 
-static int set_signaled(int handle, int signaled)
+static int set_signaled(HANDLE handle, int signaled)
 {
     struct event *e;
     pthread_mutex_lock(&table_lock);
@@ -72,17 +75,17 @@ static int set_signaled(int handle, int signaled)
     return e != NULL;
 }
 
-int SetEvent(int handle)
+int SetEvent(HANDLE handle)
 {
     return set_signaled(handle, 1);
 }
 
-int ResetEvent(int handle)
+int ResetEvent(HANDLE handle)
 {
     return set_signaled(handle, 0);
 }
 
-int CloseHandle(int handle)
+int CloseHandle(HANDLE handle)
 {
     struct event *e;
     pthread_mutex_lock(&table_lock);
@@ -94,9 +97,9 @@ int CloseHandle(int handle)
 }
 
 /* Waits until any of the events is signaled and returns the index of the lowest signaled one. */
-int WaitForMultipleObjects(int count, const int *handles, int wait_all, int milliseconds)
+int WaitForMultipleObjects(int count, const HANDLE *handles, int wait_all, int milliseconds)
 {
-    int copy[MAXIMUM_WAIT_OBJECTS];
+    HANDLE copy[MAXIMUM_WAIT_OBJECTS];
     long waited = 0;
     struct timespec tick = { 0, 1000000 };
 
@@ -125,7 +128,7 @@ int WaitForMultipleObjects(int count, const int *handles, int wait_all, int mill
     }
 }
 
-int WaitForSingleObject(int handle, int milliseconds)
+int WaitForSingleObject(HANDLE handle, int milliseconds)
 {
     return WaitForMultipleObjects(1, &handle, 0, milliseconds);
 }
