@@ -44,69 +44,71 @@ namespace FLInterface
             InitialInterface();
         }
         /// <summary>
-        /// Every instance rebuilds the static watchers, starts a new event thread and subscribes
-        /// again to SessionSwitch and HotkeyCall. Making a second instance replaces the watchers
-        /// and creates new handles over the old ones.
+        /// The first instance makes the static watchers, starts the event thread and subscribes to
+        /// SessionSwitch. Every instance subscribes to HotkeyCall.
         /// </summary>
         private void InitialInterface()
         {
-            try
+            if (IecAcpiFw.w1 == null)
             {
-                IecAcpiFw.q1 = new WqlEventQuery("SELECT * FROM INVHK1_Event");
-                IecAcpiFw.w1 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q1);
-                IecAcpiFw.w1.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent1);
-                IecAcpiFw.q2 = new WqlEventQuery("SELECT * FROM INVHK2_Event");
-                IecAcpiFw.w2 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q2);
-                IecAcpiFw.w2.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent2);
-                IecAcpiFw.q3 = new WqlEventQuery("SELECT * FROM INVHK3_Event");
-                IecAcpiFw.w3 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q3);
-                IecAcpiFw.w3.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent3);
-                IecAcpiFw.q4 = new WqlEventQuery("SELECT * FROM INVHK4_Event");
-                IecAcpiFw.w4 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q4);
-                IecAcpiFw.w4.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent4);
-                IecAcpiFw.q5 = new WqlEventQuery("SELECT * FROM INVHK5_Event");
-                IecAcpiFw.w5 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q5);
-                IecAcpiFw.w5.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent5);
-                IecAcpiFw.q6 = new WqlEventQuery("SELECT * FROM INVHK6_Event");
-                IecAcpiFw.w6 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q6);
-                IecAcpiFw.w6.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent6);
-                IecAcpiFw.q7 = new WqlEventQuery("SELECT * FROM INVHK7_Event");
-                IecAcpiFw.w7 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q7);
-                IecAcpiFw.w7.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent7);
-                IecAcpiFw.q8 = new WqlEventQuery("SELECT * FROM INVHK8_Event");
-                IecAcpiFw.w8 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q8);
-                IecAcpiFw.w8.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent8);
-                IecAcpiFw.q9 = new WqlEventQuery("SELECT * FROM INVHK9_Event");
-                IecAcpiFw.w9 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q9);
-                IecAcpiFw.w9.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent9);
-                IecAcpiFw.qa = new WqlEventQuery("SELECT * FROM INVHKA_Event");
-                IecAcpiFw.wa = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.qa);
-                IecAcpiFw.wa.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEventA);
-                IecAcpiFw.w1.Start();
-                IecAcpiFw.w2.Start();
-                IecAcpiFw.w3.Start();
-                IecAcpiFw.w4.Start();
-                IecAcpiFw.w5.Start();
-                IecAcpiFw.w6.Start();
-                IecAcpiFw.w7.Start();
-                IecAcpiFw.w8.Start();
-                IecAcpiFw.w9.Start();
-                IecAcpiFw.wa.Start();
+                try
+                {
+                    IecAcpiFw.q1 = new WqlEventQuery("SELECT * FROM INVHK1_Event");
+                    IecAcpiFw.w1 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q1);
+                    IecAcpiFw.w1.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent1);
+                    IecAcpiFw.q2 = new WqlEventQuery("SELECT * FROM INVHK2_Event");
+                    IecAcpiFw.w2 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q2);
+                    IecAcpiFw.w2.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent2);
+                    IecAcpiFw.q3 = new WqlEventQuery("SELECT * FROM INVHK3_Event");
+                    IecAcpiFw.w3 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q3);
+                    IecAcpiFw.w3.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent3);
+                    IecAcpiFw.q4 = new WqlEventQuery("SELECT * FROM INVHK4_Event");
+                    IecAcpiFw.w4 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q4);
+                    IecAcpiFw.w4.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent4);
+                    IecAcpiFw.q5 = new WqlEventQuery("SELECT * FROM INVHK5_Event");
+                    IecAcpiFw.w5 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q5);
+                    IecAcpiFw.w5.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent5);
+                    IecAcpiFw.q6 = new WqlEventQuery("SELECT * FROM INVHK6_Event");
+                    IecAcpiFw.w6 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q6);
+                    IecAcpiFw.w6.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent6);
+                    IecAcpiFw.q7 = new WqlEventQuery("SELECT * FROM INVHK7_Event");
+                    IecAcpiFw.w7 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q7);
+                    IecAcpiFw.w7.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent7);
+                    IecAcpiFw.q8 = new WqlEventQuery("SELECT * FROM INVHK8_Event");
+                    IecAcpiFw.w8 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q8);
+                    IecAcpiFw.w8.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent8);
+                    IecAcpiFw.q9 = new WqlEventQuery("SELECT * FROM INVHK9_Event");
+                    IecAcpiFw.w9 = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.q9);
+                    IecAcpiFw.w9.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEvent9);
+                    IecAcpiFw.qa = new WqlEventQuery("SELECT * FROM INVHKA_Event");
+                    IecAcpiFw.wa = new ManagementEventWatcher(new ManagementScope("root/WMI"), IecAcpiFw.qa);
+                    IecAcpiFw.wa.EventArrived += new EventArrivedEventHandler(IecAcpiFw.HandleEventA);
+                    IecAcpiFw.w1.Start();
+                    IecAcpiFw.w2.Start();
+                    IecAcpiFw.w3.Start();
+                    IecAcpiFw.w4.Start();
+                    IecAcpiFw.w5.Start();
+                    IecAcpiFw.w6.Start();
+                    IecAcpiFw.w7.Start();
+                    IecAcpiFw.w8.Start();
+                    IecAcpiFw.w9.Start();
+                    IecAcpiFw.wa.Start();
+                }
+                catch (Exception ex )
+                {
+                    ProjectData.SetProjectError(ex);
+                    Exception ex2 = ex;
+                    Trace.WriteLine(ex2.ToString());
+                    ProjectData.ClearProjectError();
+                }
+                ThreadStart _ThreadStart = new ThreadStart(IecAcpiFw.createEventThread);
+                Thread T = new Thread(_ThreadStart);
+                // The event thread runs in the background, so it does not keep the process alive.
+                T.SetApartmentState(ApartmentState.STA);
+                T.IsBackground = true;
+                T.Start();
+                SystemEvents.SessionSwitch += new SessionSwitchEventHandler(IecAcpiFw.SystemEvents_Sessionswitch);
             }
-            catch (Exception ex )
-            {
-                ProjectData.SetProjectError(ex);
-                Exception ex2 = ex;
-                Trace.WriteLine(ex2.ToString());
-                ProjectData.ClearProjectError();
-            }
-            ThreadStart _ThreadStart = new ThreadStart(IecAcpiFw.createEventThread);
-            Thread T = new Thread(_ThreadStart);
-            // The event thread runs in the background, so it does not keep the process alive.
-            T.SetApartmentState(ApartmentState.STA);
-            T.IsBackground = true;
-            T.Start();
-            SystemEvents.SessionSwitch += new SessionSwitchEventHandler(IecAcpiFw.SystemEvents_Sessionswitch);
             // The instance forwards the static HotkeyCall to its own HotkeyHandler. The host's
             // handler therefore runs on the event thread, not on the UI thread.
             IecAcpiFw.HotkeyCall += new IecAcpiFw.HotkeyCallEventHandler(HotkeyEvent);

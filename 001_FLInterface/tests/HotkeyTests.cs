@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 
 namespace FLInterface.Tests
 {
@@ -21,17 +18,6 @@ namespace FLInterface.Tests
         public override string ReadLine() => lines.Take();
     }
 
-    /// <summary>
-    /// Runs the tests in the order they are written. Every instance starts watchers of its own
-    /// beside the host's, so the test that makes more instances comes last.
-    /// </summary>
-    public class InWrittenOrder : ITestCaseOrderer
-    {
-        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
-            testCases.OrderBy(t => ((IReflectionMethodInfo)t.TestMethod.Method).MethodInfo.MetadataToken);
-    }
-
-    [TestCaseOrderer("FLInterface.Tests.InWrittenOrder", "FLInterface.Tests")]
     public class HotkeyTests
     {
         private const int Timeout = 5000;
@@ -83,6 +69,21 @@ namespace FLInterface.Tests
             buttons.Press("INVHK2_Event");
             Assert.True(raised.Wait(Timeout));
             Assert.Equal(0x002u, host.AnyHotkeyPressed);
+        }
+
+        [DllImport("kernel32")]
+        private static extern IntPtr CreateEventA(IntPtr attributes, int manualReset, int initialState, string name);
+
+        [Fact]
+        public void ASecondInstanceSharesTheFirstsEventThreadAndHandles()
+        {
+            // The host has made its events. The kernel32 stand-in numbers its handles in order, so
+            // the gap counts the events that the second instance makes.
+            GC.KeepAlive(host);
+            IntPtr before = CreateEventA(IntPtr.Zero, -1, 0, null);
+            new ZALSAVAN_FWCALL();
+            Thread.Sleep(300);
+            Assert.Equal(before + 1, CreateEventA(IntPtr.Zero, -1, 0, null));
         }
 
         [Fact]
