@@ -520,11 +520,14 @@ namespace FLInterface
                 else if (State == 1)
                 {
                     // State 1 is set on start and on unlock or reconnect. One pass here moves to
-                    // State 2 (listening) and drops any stale press bits, so a press recorded
-                    // before the lock is not reported afterwards.
+                    // State 2 (listening) and drops any stale press bits and button events, so a
+                    // press recorded or signaled before the lock is not reported afterwards.
                     State = 2;
                     RetData = 0;
-                    ResetEvent(EventHandle[0]);
+                    for (int k = 0; k <= SUPPORT_MAX_BUTTON - 1; k++)
+                    {
+                        ResetEvent(EventHandle[k]);
+                    }
                     ret = -1;
                 }
                 else if (ret == 0)
@@ -638,9 +641,12 @@ namespace FLInterface
                 IecAcpiFw.w9.Start();
                 IecAcpiFw.wa.Start();
             }
-            // Handle 0 is signaled on every session switch, including reasons not listed above, so
-            // the event thread leaves its wait and re-checks State.
-            IecAcpiFw.SetEvent(EventHandle[0]);
+            // Handle 0 is signaled when the switch pauses or resumes listening, so the event thread
+            // leaves its wait and re-checks State. While State stays 2, handle 0 is only button 1.
+            if (IecAcpiFw.State != 2)
+            {
+                IecAcpiFw.SetEvent(EventHandle[0]);
+            }
             return;
         }
 
