@@ -8,6 +8,7 @@ using System.Windows.Media.Animation;
 using DesktopWPFAppLowLevelKeyboardHook;
 using Microsoft.Win32;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace norvoTec
 {
@@ -50,7 +51,7 @@ namespace norvoTec
             Hide();
         }
 
-        private void _listener_OnKeyPressed(object sender, KeyPressedArgs e)
+        private async void _listener_OnKeyPressed(object sender, KeyPressedArgs e)
         {
             IntPtr hwnd;
             Process[] proc;
@@ -105,6 +106,8 @@ namespace norvoTec
                         // the front.
                         ShowWindowAsync(new HandleRef(null, hwnd), SW_SHOWMINIMIZED);
                         ShowWindowAsync(new HandleRef(null, hwnd), SW_RESTORE);
+                        foreach (Process found in proc)
+                            found.Dispose();
                     }
                     else
                     {
@@ -115,9 +118,11 @@ namespace norvoTec
 
                         Process p = Process.Start(SnippingTool);
                         // The main window handle stays zero until the window exists. If it is
-                        // still zero after this wait, the restore is skipped.
-                        Thread.Sleep(1000);
+                        // still zero after this wait, the restore is skipped. The wait is awaited,
+                        // so the UI thread and the keyboard hook are not held up meanwhile.
+                        await Task.Delay(1000);
                         hwnd = p.MainWindowHandle;
+                        p.Dispose();
                         if (hwnd != IntPtr.Zero)
                             ShowWindowAsync(new HandleRef(null, hwnd), SW_RESTORE);
                     }
