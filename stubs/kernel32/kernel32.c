@@ -5,7 +5,8 @@
  *
  * Events are manual-reset, as FLInterface makes them: they stay signaled until ResetEvent. They are
  * kept in a table that grows as handles are made; a handle is pointer-sized, as Win32's HANDLE, and
- * is its place in the table plus one; a closed handle is never given out again. Event names are not supported (FLInterface passes none).
+ * is its place in the table plus one; a closed handle is never given out again. Event names are not
+ * supported (FLInterface passes none).
  * A wait looks at its events every millisecond and sleeps with nanosleep in between, so a signal
  * sent to the thread ends the wait with WAIT_FAILED: Mono can then stop the thread, which it cannot
  * do while the thread is blocked in a condition variable.
