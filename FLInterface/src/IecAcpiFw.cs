@@ -2,7 +2,6 @@ using System;
 using System.Management;
 using System.Diagnostics;
 using Microsoft.Win32;
-using Microsoft.VisualBasic.CompilerServices;
 using System.Threading;
 using System.Runtime.InteropServices;
 
@@ -29,14 +28,14 @@ namespace FLInterface
             InitialInterface();
         }
         /// <summary>
-        /// The buffer must have exactly 10 bytes (upper bound 9). Any other length is replaced by a
-        /// fresh 10-byte array, and the caller's array is then no longer shared. The InternalBuffer
-        /// flag still reports false in that case.
+        /// The buffer must have exactly 10 bytes. Any other length is replaced by a fresh 10-byte
+        /// array, and the caller's array is then no longer shared. The InternalBuffer flag still
+        /// reports false in that case.
         /// </summary>
         public ZALSAVAN_FWCALL(params byte[] InOutBuf)
         {
             lBuffer = InOutBuf;
-            if (Microsoft.VisualBasic.Information.UBound( lBuffer, 1) != 9)
+            if (lBuffer.Length != 10)
             {
                 lBuffer = new byte [10];
             }
@@ -94,12 +93,9 @@ namespace FLInterface
                     IecAcpiFw.w9.Start();
                     IecAcpiFw.wa.Start();
                 }
-                catch (Exception ex )
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex);
-                    Exception ex2 = ex;
-                    Trace.WriteLine(ex2.ToString());
-                    ProjectData.ClearProjectError();
+                    Trace.WriteLine(ex.ToString());
                 }
                 ThreadStart _ThreadStart = new ThreadStart(IecAcpiFw.createEventThread);
                 Thread T = new Thread(_ThreadStart);
@@ -174,10 +170,9 @@ namespace FLInterface
         /// </summary>
         public void ClearBuf(byte Value = 0)
         {
-            if (!Microsoft.VisualBasic.Information.IsNothing(lBuffer))
+            if (lBuffer != null)
             {
-                int endIndex = Microsoft.VisualBasic.Information.UBound( lBuffer, 1);
-                for (int i = 0; i <= endIndex; i = checked(i + 1))
+                for (int i = 0; i < lBuffer.Length; i++)
                 {
                     lBuffer[i] = Value;
                 }
