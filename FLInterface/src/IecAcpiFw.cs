@@ -97,8 +97,7 @@ namespace FLInterface
                 {
                     Trace.WriteLine(ex.ToString());
                 }
-                ThreadStart _ThreadStart = new ThreadStart(IecAcpiFw.createEventThread);
-                Thread T = new Thread(_ThreadStart);
+                Thread T = new Thread(IecAcpiFw.createEventThread);
                 // The event thread runs in the background, so it does not keep the process alive.
                 T.SetApartmentState(ApartmentState.STA);
                 T.IsBackground = true;
@@ -476,11 +475,10 @@ namespace FLInterface
             int i = 0;
             do
             {
-                string eventName = null;
                 // The events are manual-reset (-1), unnamed and start unsignaled. They stay
                 // signaled until ResetEvent, so every wake must reset the handle it consumed, or
                 // WaitForMultipleObjects returns at once again.
-                EventHandle[i] = CreateEvent(IntPtr.Zero, -1, 0, eventName);
+                EventHandle[i] = CreateEvent(IntPtr.Zero, -1, 0, null);
                 i++;
             }
             while (i <= SUPPORT_MAX_BUTTON - 1);
@@ -501,7 +499,7 @@ namespace FLInterface
                     // WaitForMultipleObjects with bWaitAll = 0 returns the index of the lowest
                     // signaled handle, so ret 0..9 maps to button 1..10. With -1 as the timeout it
                     // blocks until some handle is signaled.
-                    ret = (int)IecAcpiFw.WaitForMultipleObjects(SUPPORT_MAX_BUTTON, ref EventHandle[0], 0, -1);
+                    ret = IecAcpiFw.WaitForMultipleObjects(SUPPORT_MAX_BUTTON, ref EventHandle[0], 0, -1);
                 }
                 // This re-reads State after the wait, so a switch that came in during the wait is
                 // acted on now. In State 0 or 1, the signal on handle 0 was a wake-up from the

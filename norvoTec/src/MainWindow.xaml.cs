@@ -141,8 +141,7 @@ namespace norvoTec
                             Thread.Sleep(50);
                             if (regKey != null)
                             {
-                                var ifStatus = regKey.GetValue("Enabled");
-                                int status = (Int32)ifStatus;
+                                int status = (int)regKey.GetValue("Enabled");
 
                                 if (status == 0)
                                 {
