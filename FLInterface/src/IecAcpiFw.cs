@@ -37,7 +37,7 @@ namespace FLInterface
             lBuffer = InOutBuf;
             if (lBuffer.Length != 10)
             {
-                lBuffer = new byte [10];
+                lBuffer = new byte[10];
             }
             bInternalBuf = false;
             InitialInterface();
@@ -268,32 +268,32 @@ namespace FLInterface
                 else if (bButton5)
                 {
                     bButton5 = false;
-                    retData = 0x010;
+                    retData = 0x10;
                 }
                 else if (bButton6)
                 {
                     bButton6 = false;
-                    retData = 0x020;
+                    retData = 0x20;
                 }
                 else if (bButton7)
                 {
                     bButton7 = false;
-                    retData = 0x040;
+                    retData = 0x40;
                 }
                 else if (bButton8)
                 {
                     bButton8 = false;
-                    retData = 0x080;
+                    retData = 0x80;
                 }
                 else if (bButton9)
                 {
                     bButton9 = false;
-                    retData = 0x0100;
+                    retData = 0x100;
                 }
                 else if (bButtonA)
                 {
                     bButtonA = false;
-                    retData = 0x0200;
+                    retData = 0x200;
                 }
 
                 // Any reported button clears the shared RetData, so one press is not latched again
@@ -566,20 +566,18 @@ namespace FLInterface
                     RetData = 0x200;
                 }
 
+                // Only a real button index gets its event reset and the host notified.
+                // WAIT_FAILED (-1), WAIT_TIMEOUT (258) and WAIT_ABANDONED values fall outside
+                // 0..9 and are ignored.
+                if ((ret >= 0) & (ret <= SUPPORT_MAX_BUTTON - 1))
                 {
-                    // Only a real button index gets its event reset and the host notified.
-                    // WAIT_FAILED (-1), WAIT_TIMEOUT (258) and WAIT_ABANDONED values fall outside
-                    // 0..9 and are ignored.
-                    if ((ret >= 0) & (ret <= SUPPORT_MAX_BUTTON - 1))
+                    ResetEvent(EventHandle[ret]);
+                    // The delegate is copied to a local first, so a concurrent unsubscribe
+                    // between the null check and the call cannot leave it null.
+                    IecAcpiFw.HotkeyCallEventHandler hotkeyCallEventHandler = IecAcpiFw.HotkeyCallEvent;
+                    if (hotkeyCallEventHandler != null)
                     {
-                        ResetEvent(EventHandle[ret]);
-                        // The delegate is copied to a local first, so a concurrent unsubscribe
-                        // between the null check and the call cannot leave it null.
-                        IecAcpiFw.HotkeyCallEventHandler hotkeyCallEventHandler = IecAcpiFw.HotkeyCallEvent;
-                        if (hotkeyCallEventHandler != null)
-                        {
-                            hotkeyCallEventHandler();
-                        }
+                        hotkeyCallEventHandler();
                     }
                 }
             }
@@ -595,7 +593,7 @@ namespace FLInterface
             return;
         }
 
-       /// <summary>
+        /// <summary>
         /// 建立鎖定與解除鎖定產生的事件
         /// </summary>
         public static void SystemEvents_Sessionswitch(object sender, SessionSwitchEventArgs e)
